@@ -5,14 +5,16 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
 using AddOn.Interfaces.V1;
 using Addon.Interfaces.V3;
 using Addon.Interfaces.V4;
 using Addon.Interfaces.V5;
 using FSharpx.Control;
-using TestInterfaces;
+using static TestInterfaces;
 using ChoiceMessage = Addon.Common.Utilities.ChoiceMessage;
 using AddonActionStrings = Addon.Common.Utilities.AddonActionStrings;
 using LoadParameterMsgsV5 = Addon.Common.UtilitiesV5.LoadParameterMsgsV5;
@@ -142,6 +144,23 @@ public static partial class NotificationBase
     public static FSharpChoice<string, ChoiceMessage> loadResource(string resourceName, Assembly assembly)
     {
         return Addon.Common.Utilities.OptionToChoice<ChoiceMessage, string>(ChoiceMessage.NewDoNotTrigger(new Tuple<string, FSharpOption<string>>("failure_missing_resource", FSharpOption<string>.Some(resourceName))), OptionModule.Map<string, string>(new ResourceReader(assembly), ArrayModule.TryFind<string>(new ResourceNameMatcher(resourceName), assembly.GetManifestResourceNames())));
+    }
+
+    public static string readResource(string resource, Assembly assembly)
+    {
+        using (StreamReader reader = new StreamReader(assembly.GetManifestResourceStream(resource)))
+        {
+            return reader.ReadToEnd();
+        }
+    }
+
+    /// <summary>
+    /// The text of the key under the language, lowercased, in Translations.json. A language or key
+    /// that is absent gives DoNotTrigger "failure_missing_translation" carrying the key.
+    /// </summary>
+    public static FSharpChoice<string, ChoiceMessage> GetTranslation(string key, string language, Assembly assembly)
+    {
+        return FSharpx.Choice.bind<string, string, ChoiceMessage>(new TranslationLookup(key, language), loadResource("Translations.json", assembly));
     }
 
     /// <summary>
@@ -967,6 +986,40 @@ public static partial class NotificationBase
         {
             this.resourceName = resourceName;
         }
+
+        public override bool Invoke(string name)
+        {
+            return name.EndsWith(resourceName, StringComparison.Ordinal);
+        }
+    }
+
+    [Serializable]
+    internal sealed class TranslationLookup : FSharpFunc<string, FSharpChoice<string, ChoiceMessage>>
+    {
+        public string key;
+
+        public string language;
+
+        [DebuggerNonUserCode]
+        internal TranslationLookup(string key, string language)
+        {
+            this.key = key;
+            this.language = language;
+        }
+
+        public override FSharpChoice<string, ChoiceMessage> Invoke(string json)
+        {
+            using (JsonDocument document = JsonDocument.Parse(json))
+            {
+                JsonElement texts;
+                JsonElement text;
+                if (document.RootElement.TryGetProperty(language.ToLowerInvariant(), out texts) && texts.TryGetProperty(key, out text))
+                {
+                    return FSharpChoice<string, ChoiceMessage>.NewChoice1Of2(text.GetString());
+                }
+            }
+            return FSharpChoice<string, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewDoNotTrigger(new Tuple<string, FSharpOption<string>>("failure_missing_translation", FSharpOption<string>.Some(key))));
+        }
     }
 
     [Serializable]
@@ -975,6 +1028,12 @@ public static partial class NotificationBase
         internal string id;
 
         internal int version;
+
+        public ToolboxNotificationBase(string id, int version)
+        {
+            this.id = id;
+            this.version = version;
+        }
 
         /// <summary>
         /// Decides whether to show. A success value must carry the TriggerInfo that is later passed
@@ -1373,10 +1432,10 @@ public static partial class NotificationBase
         public override FSharpChoice<Unit, ChoiceMessage> Invoke(string html)
         {
             // The record takes its title from triggerInfo.Title for both title and toastTitle, and
-            // its description from triggerInfo.Description for both the short and toast
+            // its description from triggerInfo.Body for both the short and toast
             // descriptions. Argument order must follow the constructor: html, title,
             // shortDescription, toastDescription, toastTitle, date.
-            NotificationBase.addonState.Post(AddonStateMsgs.NewSetState(new StringStateRecord(html, triggerInfo.Title, triggerInfo.Description, triggerInfo.Description, triggerInfo.Title, triggerInfo.ArriveDate)));
+            NotificationBase.addonState.Post(AddonStateMsgs.NewSetState(new StringStateRecord(html, triggerInfo.Title, triggerInfo.Body, triggerInfo.Body, triggerInfo.Title, triggerInfo.Date)));
             // Posting is fire-and-forget, so this success result does not wait for the agent to
             // apply the new state.
             return FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2(null);
@@ -1391,6 +1450,14 @@ public static partial class NotificationBase
         public LoadParametersV5 loadParameters;
 
         public IToolboxCustomNotificationV5 notification;
+
+        [DebuggerNonUserCode]
+        internal TriggerCheckContinuation(ToolboxNotificationBase @this, LoadParametersV5 loadParameters, IToolboxCustomNotificationV5 notification)
+        {
+            this.@this = @this;
+            this.loadParameters = loadParameters;
+            this.notification = notification;
+        }
 
         public override FSharpChoice<Unit, ChoiceMessage> Invoke(TriggerInfo triggerInfo)
         {
@@ -1587,6 +1654,19 @@ public static partial class NotificationBase
 
         public FSharpFunc<Exception, FSharpFunc<string, Unit>> telemetryException;
 
+        [DebuggerNonUserCode]
+        internal HandleActionContinuation(ToolboxNotificationBase @this, string notificationEvent, IEnumerable<Tuple<string, string>> arguments, IToolboxCustomNotificationV5 notification, LoadParametersV5 loadParameters, FSharpFunc<string, Unit> logger, FSharpFunc<string, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, Unit>>> telemetryAction, FSharpFunc<Exception, FSharpFunc<string, Unit>> telemetryException)
+        {
+            this.@this = @this;
+            this.notificationEvent = notificationEvent;
+            this.arguments = arguments;
+            this.notification = notification;
+            this.loadParameters = loadParameters;
+            this.logger = logger;
+            this.telemetryAction = telemetryAction;
+            this.telemetryException = telemetryException;
+        }
+
         public override FSharpAsync<Unit> Invoke(Unit unitVar)
         {
             FSharpChoice<Unit, ChoiceMessage> outcome = this.@this.handleAction(this.notificationEvent, this.arguments, this.loadParameters, this.notification);
@@ -1632,6 +1712,14 @@ public static partial class NotificationBase
         public string notificationEvent;
 
         public IEnumerable<Tuple<string, string>> arguments;
+
+        [DebuggerNonUserCode]
+        internal HandleCallbackWorkflow(ToolboxNotificationBase @this, string notificationEvent, IEnumerable<Tuple<string, string>> arguments)
+        {
+            this.@this = @this;
+            this.notificationEvent = notificationEvent;
+            this.arguments = arguments;
+        }
 
         /// <summary>
         /// Parameters come from the shared mailbox rather than the caller. If Load never posted

@@ -8,9 +8,9 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using static Addon.Common.Utilities;
-using static Addon.Common.UtilitiesV1;
 using static Addon.Common.UtilitiesV5;
 using static NotificationBase;
 
@@ -29,6 +29,10 @@ public static partial class SMARTInvalidChecksum {
     [Serializable]
     public class SmartChecksumNotification : NotificationBase.ToolboxNotificationBase {
         internal TestInterfaces.IHelper mHelper;
+
+        public SmartChecksumNotification() : base("SMART.Invalid.Checksum", 1) {
+            mHelper = new TestInterfaces.DefaultHelper();
+        }
 
         private const string StatusIcon = "<svg class=\"status_icon\" version=\"1.1\" id=\"Layer_1\" xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" x=\"0px\" y=\"0px\"\r\n            viewBox=\"0 0 48 48\" style=\"enable-background:new 0 0 48 48;\" xml:space=\"preserve\">\r\n            <style type=\"text/css\">\r\n            .st0{fill:#FFFFFF;}\r\n            .st1{fill-rule:evenodd;clip-rule:evenodd;fill:#FF9900;}\r\n            </style>\r\n            <circle class=\"st0\" cx=\"24\" cy=\"24\" r=\"23\"/>\r\n            <path id=\"warning-1\" class=\"st1\" d=\"M24,38.5c-1.4,0-2.5-1.1-2.5-2.5s1.1-2.5,2.5-2.5s2.5,1.1,2.5,2.5S25.4,38.5,24,38.5z M22,10h4\r\n            v20h-4V10z M24,0C10.7,0,0,10.7,0,24s10.7,24,24,24s24-10.7,24-24S37.3,0,24,0z\"/>\r\n            </svg>\r\n            ";
 
@@ -65,10 +69,10 @@ public static partial class SMARTInvalidChecksum {
                                     // insert a link containing {{DeviceName}}, so it must be
                                     // replaced before {{DeviceName}}. Text inserted earlier is
                                     // also open to later placeholder replacements.
-                                    string page = html.Replace("/*{{javascript}}*/", js).Replace("/*{{css}}*/", css).Replace("{{RTL}}", textDirection(loadParameters)).Replace("{{Title}}", triggerInfo.Title).Replace("{{Body}}", triggerInfo.Message).Replace("{{ErrorDevices}}", devices.Item1).Replace("{{DeviceName}}", triggerInfo.DeviceName).Replace("{{Device}}", deviceText).Replace("{{Diagnostics}}", diagnosticsText).Replace("{{Status_Icon}}", StatusIcon);
+                                    string page = html.Replace("/*{{javascript}}*/", js).Replace("/*{{css}}*/", css).Replace("{{RTL}}", textDirection(loadParameters)).Replace("{{Title}}", triggerInfo.Title).Replace("{{Body}}", triggerInfo.Body).Replace("{{ErrorDevices}}", devices.Item1).Replace("{{DeviceName}}", triggerInfo.DeviceName).Replace("{{Device}}", deviceText).Replace("{{Diagnostics}}", diagnosticsText).Replace("{{Status_Icon}}", StatusIcon);
                                     // The trigger timestamp is converted to local time and then
                                     // formatted for the UI language.
-                                    DateTime displayDate = triggerInfo.TimeStamp.ToLocalTime();
+                                    DateTime displayDate = triggerInfo.Date.ToLocalTime();
                                     return FSharpChoice<string, ChoiceMessage>.NewChoice1Of2(page.Replace("{{Display_Date}}", displayDate.ToString(TestInterfaces.getDateTimeFormat(language))).Replace("{{Dismiss}}", dismissText).Replace("{{DeviceGuid}}", devices.Item2));
                                 }), TranslateWithFallback("Dismiss", language, notification, assembly))
                             ), TranslateWithFallback("Diagnostics", language, notification, assembly))
@@ -83,7 +87,7 @@ public static partial class SMARTInvalidChecksum {
         /// are available, the result is None and nothing is logged.
         /// </summary>
         private static FSharpOption<ILoggerAdapterV1> GetLogger() {
-            return OptionModule.Map(FuncConvert.FromFunc<LoadParametersV1, ILoggerAdapterV1>(p => p.loggerAdapter), ParameterStateV1.PostAndReply(FuncConvert.FromFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs>(rc => LoadParameterMsgs.NewGetAdapters(rc)), null));
+            return OptionModule.Map(FuncConvert.FromFunc<LoadParametersV5, ILoggerAdapterV1>(p => p.loggerAdapter), ParameterStateV5.PostAndReply(FuncConvert.FromFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV5>>, LoadParameterMsgsV5>(rc => LoadParameterMsgsV5.NewGetAdapters(rc)), null));
         }
 
         /// <summary>
@@ -207,6 +211,41 @@ public static partial class SMARTInvalidChecksum {
                 }
                 return FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2(null);
             }), getAppstate(loadParameters));
+        }
+    }
+
+    /// <summary>
+    /// This is invoked with the newest checksum alert. A drive not yet reported is added to the
+    /// stored GUID list and its alert time becomes the stored date to show; a drive reported
+    /// before shows the stored date. The trigger is then built against the host's device tree.
+    /// </summary>
+    [Serializable]
+    internal sealed class ChecksumAlertTrigger : FSharpFunc<SystemAlertV3, FSharpChoice<TestInterfaces.TriggerInfo, ChoiceMessage>> {
+        public SmartChecksumNotification notification;
+        public LoadParametersV5 loadParameters;
+        public IAppStateDataStoreAdapterV1 appState;
+
+        internal ChecksumAlertTrigger(SmartChecksumNotification notification, LoadParametersV5 loadParameters, IAppStateDataStoreAdapterV1 appState) {
+            this.notification = notification;
+            this.loadParameters = loadParameters;
+            this.appState = appState;
+        }
+
+        public override FSharpChoice<TestInterfaces.TriggerInfo, ChoiceMessage> Invoke(SystemAlertV3 alert) {
+            FSharpOption<string> guids = appState.RequestEntry(TestInterfaces.errorGuidListKey);
+            FSharpOption<string> storedDate = appState.RequestEntry(TestInterfaces.displayDateKey);
+            DateTime dateToShow;
+            if (guids == null || Array.IndexOf(guids.Value.Split(';'), alert.Alert.DeviceGuid) < 0) {
+                appState.AddEntry(TestInterfaces.errorGuidListKey, guids == null ? alert.Alert.DeviceGuid : guids.Value + ";" + alert.Alert.DeviceGuid);
+                appState.AddEntry(TestInterfaces.displayDateKey, alert.Alert.TimeStamp.ToString("o"));
+                dateToShow = alert.Alert.TimeStamp;
+            } else if (storedDate != null) {
+                dateToShow = DateTime.Parse(storedDate.Value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            } else {
+                dateToShow = alert.Alert.TimeStamp;
+            }
+            DeviceV5 root = loadParameters.reaverAdapter.GetDeviceTree();
+            return new SmartDriveChecker { @this = notification, alert = alert, dateToShow = dateToShow }.Invoke(root);
         }
     }
 

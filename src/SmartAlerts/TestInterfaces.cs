@@ -439,6 +439,14 @@ public static class TestInterfaces
 		internal SmartDriveFilter()
 		{
 		}
+
+		/// <summary>
+		/// True when one of the device's capabilities, lowercased, is "smart".
+		/// </summary>
+		public override bool Invoke(DeviceV5 device)
+		{
+			return SeqModule.Contains<string>("smart", SeqModule.Map<string, string>(new LowerInvariantFunc(), device.capabilities));
+		}
 	}
 
 	public interface IHelper

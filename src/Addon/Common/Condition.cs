@@ -7,6 +7,10 @@ namespace Addon.Common
             // Every access returns the same cached builder; no new instance is created per call.
             get { return d.j.Common.Condition.SharedBuilder;}
         }
+
+        public sealed class ConditionBuilder
+        {
+        }
     }
 }
 
