@@ -55,10 +55,10 @@ public static partial class SMARTInvalidChecksum {
                                     if (deviceGuid != null) {
                                         var e = deviceGuid.Value;
                                         // The GUID is backslash-escaped for embedding in the page
-                                        // script. Because backslashes are doubled after quotes are
-                                        // escaped, a quote in the GUID comes out as \\' rather
-                                        // than \'.
-                                        devices = Tuple.Create<string, string>("<a onclick=\"button_click('Device')\">{{DeviceName}}</a>", e.Replace("'", "\\'").Replace("\"\"", "\\\"").Replace("\\", "\\\\"));
+                                        // script. Backslashes are doubled first, then quotes are
+                                        // escaped, so a quote in the GUID comes out as \' and a
+                                        // backslash as \\.
+                                        devices = Tuple.Create<string, string>("<a onclick=\"button_click('Device')\">{{DeviceName}}</a>", e.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\""));
                                     } else {
                                         // Without a known drive GUID, the device name is inserted
                                         // as plain text with no link. The GUID placeholder then

@@ -90,6 +90,13 @@ public class RuleTests
         Assert.Contains("Device: <a", html);
         Assert.Contains(">Run diagnostics</a>", html);
         Assert.Contains("warning: xx_Device_missing", host.Lines.ToString());
+
+        foreach (string[] guid in new[] { new[] { "{a'b}", "{a\\'b}" }, new[] { "{a\"b}", "{a\\\"b}" }, new[] { "{a\\b}", "{a\\\\b}" } })
+        {
+            host = new TestHost(root: TestHost.Node("{pc}", TestHost.Drive(guid[0], "SMART")));
+            host.Alert("smart_checksum", 1, guid: guid[0]);
+            Assert.Contains("device: '" + guid[1] + "'", host.LoadPage());
+        }
     }
 
     [Fact]
