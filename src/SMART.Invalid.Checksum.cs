@@ -1313,9 +1313,12 @@ public static partial class NotificationBase
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new HandleCallbackWorkflow(this, notificationEvent, arguments));
         }
 
+        /// <summary>
+        /// The parameter mailbox is shared by every notification and started once per program run,
+        /// so disposing one notification leaves it running for the others.
+        /// </summary>
         void IDisposable.Dispose()
         {
-            ((IDisposable)NotificationBase.parameterState).Dispose();
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Addon.Interfaces.V3;
 using Xunit;
 
@@ -15,6 +16,13 @@ public class JobTests
         host.Alert("smart_checksum", 1, title: "Newer");
         Assert.Equal(Tuple.Create(true, ""), host.Load());
         Assert.Equal("Newer", host.Notification.Title);
+
+        // Another notification goes away; this one still loads.
+        ((IDisposable)new SMARTInvalidChecksum.SmartChecksumNotification()).Dispose();
+        Assert.Equal(Tuple.Create(true, ""), host.Load());
+        Task<ToolboxNotificationStatusV3> status = Task.Run(() => host.Notification.Status);
+        Assert.True(status.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(ToolboxNotificationStatusV3.Unread, status.Result);
     }
 
     [Fact]
