@@ -182,7 +182,7 @@ public static partial class NotificationBase
             // "message: exception text including stack".
             FSharpFunc<Exception, string>.InvokeFast<Unit>(telemetryException, exception, text);
             FSharpFunc<string, FSharpFunc<string, string>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-            logger.Invoke(FSharpFunc<string, string>.InvokeFast<string>(new ActionStringPartial(format), text, exception.ToString()));
+            logger.Invoke(FSharpFunc<string, string>.InvokeFast<string>(new ExceptionStringPartial(format), text, exception.ToString()));
         }
         else if (message is ChoiceMessage.Action)
         {
@@ -196,7 +196,7 @@ public static partial class NotificationBase
             else
             {
                 FSharpFunc<string, FSharpFunc<string, string>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                logger.Invoke(FSharpFunc<string, string>.InvokeFast<string>(new ExceptionStringPartial(format), actionString.ToString(), detail.Value));
+                logger.Invoke(FSharpFunc<string, string>.InvokeFast<string>(new ActionStringPartial(format), actionString.ToString(), detail.Value));
             }
             // Action telemetry is sent whether or not a detail exists. The detail option passes
             // through unchanged, and the properties map is always None.
