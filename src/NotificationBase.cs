@@ -1164,7 +1164,7 @@ public static partial class NotificationBase
                     FSharpOption<IAppStateDataStoreAdapterV1> adapter = result.Value.appStateDataStoreAdapter;
                     if (adapter != null)
                     {
-                        FSharpOption<string> input = adapter.Value.RequestEntry("notification.SMART.Invalid.Checksum.Error.status");
+                        FSharpOption<string> input = adapter.Value.RequestEntry(statusKey);
                         if (input == null || string.Equals(input.Value, "unread"))
                         {
                             return ToolboxNotificationStatusV3.Unread;

@@ -148,7 +148,7 @@ public static partial class SMARTInvalidChecksum {
                         // With no matching alert in the window, the stored dismissed, archived or
                         // read status is cleared. A later checksum error then shows as a fresh
                         // notification instead of inheriting the old status.
-                        appState.RemoveEntry("notification.SMART.Invalid.Checksum.Error.status");
+                        appState.RemoveEntry(TestInterfaces.statusKey);
                         result = FSharpChoice<SystemAlertV3, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewDoNotTrigger(new Tuple<string, FSharpOption<string>>("missing_checksum_error", null)));
                     }
                     return Choice.bind<SystemAlertV3, TestInterfaces.TriggerInfo, ChoiceMessage>(alertTrigger, result);
@@ -189,13 +189,13 @@ public static partial class SMARTInvalidChecksum {
                     // record only a link click.
                     telemetryAdapter.TrackClick("button_dismiss", "/notifications/details", scope, FSharpOption<int>.Some(version), "navigate", FSharpOption<string>.Some("/notifications/overview"), null);
                     TrackAppStateAction(notification, "dismissed");
-                    appState.AddEntry("notification.SMART.Invalid.Checksum.Error.status", "dismissed");
+                    appState.AddEntry(TestInterfaces.statusKey, "dismissed");
                 } else if (string.Equals(notificationEvent, "archive")) {
                     TrackAppStateAction(notification, "archived");
-                    appState.AddEntry("notification.SMART.Invalid.Checksum.Error.status", "archived");
+                    appState.AddEntry(TestInterfaces.statusKey, "archived");
                 } else if (string.Equals(notificationEvent, "read")) {
                     TrackAppStateAction(notification, "read");
-                    appState.AddEntry("notification.SMART.Invalid.Checksum.Error.status", "read");
+                    appState.AddEntry(TestInterfaces.statusKey, "read");
                 } else if (string.Equals(notificationEvent, "diagnostics")) {
                     var telemetryAdapter = loadParameters.telemetryAdapter;
                     string id = notification.Id;
