@@ -127,9 +127,8 @@ public static partial class NotificationBase
     /// </summary>
     public static string textDirection(LoadParametersV5 loadParameters)
     {
-        var strs = loadParameters.reaverAdapter.GetLocale();
-        var s = strs.language.ToLowerInvariant();
-        if (string.Equals(s, "ar") || string.Equals(s, "he"))
+        string language = loadParameters.reaverAdapter.GetLocale().language.ToLowerInvariant();
+        if (string.Equals(language, "ar") || string.Equals(language, "he"))
         {
             return "rtl";
         }
@@ -337,7 +336,7 @@ public static partial class NotificationBase
             StringStateRecord objTemp = (StringStateRecord)obj;
             if (this != null)
             {
-                if ((StringStateRecord)obj != null)
+                if (objTemp != null)
                 {
                     int c = string.CompareOrdinal(html, objTemp.html);
                     if (c < 0)
@@ -360,7 +359,7 @@ public static partial class NotificationBase
             }
             else
             {
-                if ((StringStateRecord)obj != null)
+                if (objTemp != null)
                 {
                     return -1;
                 }
@@ -641,17 +640,13 @@ public static partial class NotificationBase
                         {
                             var setState = (SetState)this;
                             var setState2 = (SetState)objTemp;
-                            var item = setState.item;
-                            var item2 = setState2.item;
-                            return item.Equals(item2, comp);
+                            return setState.item.Equals(setState2.item, comp);
                         }
                         else
                         {
                             var getState = (GetState)this;
                             var getState2 = (GetState)objTemp;
-                            var item3 = getState.item;
-                            var item4 = getState2.item;
-                            return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, item3, item4);
+                            return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, getState.item, getState2.item);
                         }
                     }
                     else

@@ -53,12 +53,11 @@ public static partial class SMARTInvalidChecksum {
                                     Tuple<string, string> devices;
                                     FSharpOption<string> deviceGuid = triggerInfo.DeviceGuid;
                                     if (deviceGuid != null) {
-                                        var e = deviceGuid.Value;
                                         // The GUID is backslash-escaped for embedding in the page
                                         // script. Backslashes are doubled first, then quotes are
                                         // escaped, so a quote in the GUID comes out as \' and a
                                         // backslash as \\.
-                                        devices = Tuple.Create<string, string>("<a onclick=\"button_click('Device')\">{{DeviceName}}</a>", e.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\""));
+                                        devices = Tuple.Create<string, string>("<a onclick=\"button_click('Device')\">{{DeviceName}}</a>", deviceGuid.Value.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\""));
                                     } else {
                                         // Without a known drive GUID, the device name is inserted
                                         // as plain text with no link. The GUID placeholder then
@@ -180,14 +179,10 @@ public static partial class SMARTInvalidChecksum {
                 // Event names are compared exactly and are case-sensitive. An unknown event does
                 // nothing and still returns success.
                 if (string.Equals(notificationEvent, "dismiss")) {
-                    var telemetryAdapter = loadParameters.telemetryAdapter;
-                    string id = notification.Id;
-                    FSharpOption<string> scope = FSharpOption<string>.Some(id);
-                    int version = notification.Version;
                     // Dismiss records a button click and a status change, then stores "dismissed".
                     // Archive and read store only their status, while diagnostics and device
                     // record only a link click.
-                    telemetryAdapter.TrackClick("button_dismiss", "/notifications/details", scope, FSharpOption<int>.Some(version), "navigate", FSharpOption<string>.Some("/notifications/overview"), null);
+                    loadParameters.telemetryAdapter.TrackClick("button_dismiss", "/notifications/details", FSharpOption<string>.Some(notification.Id), FSharpOption<int>.Some(notification.Version), "navigate", FSharpOption<string>.Some("/notifications/overview"), null);
                     TrackAppStateAction(notification, "dismissed");
                     appState.AddEntry(TestInterfaces.statusKey, "dismissed");
                 } else if (string.Equals(notificationEvent, "archive")) {
@@ -197,17 +192,9 @@ public static partial class SMARTInvalidChecksum {
                     TrackAppStateAction(notification, "read");
                     appState.AddEntry(TestInterfaces.statusKey, "read");
                 } else if (string.Equals(notificationEvent, "diagnostics")) {
-                    var telemetryAdapter = loadParameters.telemetryAdapter;
-                    string id = notification.Id;
-                    FSharpOption<string> scope = FSharpOption<string>.Some(id);
-                    int version = notification.Version;
-                    telemetryAdapter.TrackClick("link_diagnostics", "/notifications/details", scope, FSharpOption<int>.Some(version), "navigate", FSharpOption<string>.Some("/diagnostics/system_scans"), null);
+                    loadParameters.telemetryAdapter.TrackClick("link_diagnostics", "/notifications/details", FSharpOption<string>.Some(notification.Id), FSharpOption<int>.Some(notification.Version), "navigate", FSharpOption<string>.Some("/diagnostics/system_scans"), null);
                 } else if (string.Equals(notificationEvent, "device")) {
-                    var telemetryAdapter = loadParameters.telemetryAdapter;
-                    string id = notification.Id;
-                    FSharpOption<string> scope = FSharpOption<string>.Some(id);
-                    int version = notification.Version;
-                    telemetryAdapter.TrackClick("link_device", "/notifications/details", scope, FSharpOption<int>.Some(version), "navigate", FSharpOption<string>.Some("/system_information/advanced"), null);
+                    loadParameters.telemetryAdapter.TrackClick("link_device", "/notifications/details", FSharpOption<string>.Some(notification.Id), FSharpOption<int>.Some(notification.Version), "navigate", FSharpOption<string>.Some("/system_information/advanced"), null);
                 }
                 return FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2(null);
             }), getAppstate(loadParameters));

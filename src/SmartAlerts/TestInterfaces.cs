@@ -288,16 +288,16 @@ public static class TestInterfaces
 		{
 			// This cast throws InvalidCastException when the argument is not a TriggerInfo. A null
 			// argument passes the cast and is ordered as a null record.
-			TriggerInfo obj2 = (TriggerInfo)obj;
+			TriggerInfo other = (TriggerInfo)obj;
 			if (this != null)
 			{
-				if ((TriggerInfo)obj != null)
+				if (other != null)
 				{
-					return CompareFieldsWith(comp, this, obj2);
+					return CompareFieldsWith(comp, this, other);
 				}
 				return 1;
 			}
-			if ((TriggerInfo)obj != null)
+			if (other != null)
 			{
 				return -1;
 			}
