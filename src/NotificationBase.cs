@@ -632,9 +632,9 @@ public static partial class NotificationBase
                 {
                     // Messages of different cases are never equal. Matching tags are then compared
                     // by their payload.
-                    int hashCode = (this is GetState) ? 1 : 0;
-                    int hashCode2 = (objTemp is GetState) ? 1 : 0;
-                    if (hashCode == hashCode2)
+                    int tag = (this is GetState) ? 1 : 0;
+                    int objTag = (objTemp is GetState) ? 1 : 0;
+                    if (tag == objTag)
                     {
                         if (this is SetState)
                         {
@@ -671,9 +671,9 @@ public static partial class NotificationBase
             {
                 if (obj != null)
                 {
-                    int num = (this is GetState) ? 1 : 0;
-                    int num2 = (obj is GetState) ? 1 : 0;
-                    if (num == num2)
+                    int tag = (this is GetState) ? 1 : 0;
+                    int objTag = (obj is GetState) ? 1 : 0;
+                    if (tag == objTag)
                     {
                         if (!(this is SetState))
                         {
@@ -1153,24 +1153,24 @@ public static partial class NotificationBase
         {
             get
             {
-                FSharpOption<LoadParametersV5> result = NotificationBase.parameterState.PostAndReply<FSharpOption<LoadParametersV5>>(new AdaptersRequest(), null);
-                if (result != null)
+                FSharpOption<LoadParametersV5> parameters = NotificationBase.parameterState.PostAndReply<FSharpOption<LoadParametersV5>>(new AdaptersRequest(), null);
+                if (parameters != null)
                 {
-                    FSharpOption<IAppStateDataStoreAdapterV1> adapter = result.Value.appStateDataStoreAdapter;
+                    FSharpOption<IAppStateDataStoreAdapterV1> adapter = parameters.Value.appStateDataStoreAdapter;
                     if (adapter != null)
                     {
-                        FSharpOption<string> input = adapter.Value.RequestEntry(statusKey);
-                        if (input == null || string.Equals(input.Value, "unread"))
+                        FSharpOption<string> status = adapter.Value.RequestEntry(statusKey);
+                        if (status == null || string.Equals(status.Value, "unread"))
                         {
                             return ToolboxNotificationStatusV3.Unread;
                         }
-                        if (string.Equals(input.Value, "read"))
+                        if (string.Equals(status.Value, "read"))
                         {
                             return ToolboxNotificationStatusV3.Read;
                         }
                         else
                         {
-                            if (string.Equals(input.Value, "dismissed"))
+                            if (string.Equals(status.Value, "dismissed"))
                             {
                                 return ToolboxNotificationStatusV3.Dismissed;
                             }

@@ -98,9 +98,9 @@ public static partial class SMARTInvalidChecksum {
             FSharpChoice<string, ChoiceMessage> translation = GetTranslation(key, language, assembly);
             var failure = translation as FSharpChoice<string, ChoiceMessage>.Choice2Of2;
             if (failure != null && failure.Item is ChoiceMessage.DoNotTrigger) {
-                string x = string.Format("warning: {0}_{1}_missing", language, key);
+                string warning = string.Format("warning: {0}_{1}_missing", language, key);
                 OptionModule.Iterate(FuncConvert.FromFunc<ILoggerAdapterV1, Unit>(logger => {
-                    logger.Warn(notification.Id, notification.Version, x);
+                    logger.Warn(notification.Id, notification.Version, warning);
                     return null;
                 }), GetLogger());
                 string info = string.Format("Attempting to retrieve default language: {0}", "en");
@@ -139,10 +139,10 @@ public static partial class SMARTInvalidChecksum {
                     // Only the newest matching alert becomes the trigger. Any others in the window
                     // are ignored, so one notification stands for all recent checksum errors.
                     IEnumerable<SystemAlertV3> checksumAlerts = SeqModule.Filter(isChecksumAlert, events);
-                    FSharpOption<SystemAlertV3> msg = SeqModule.TryHead(SeqModule.SortWith(newestFirst, checksumAlerts));
+                    FSharpOption<SystemAlertV3> newest = SeqModule.TryHead(SeqModule.SortWith(newestFirst, checksumAlerts));
                     FSharpChoice<SystemAlertV3, ChoiceMessage> result;
-                    if (msg != null) {
-                        result = FSharpChoice<SystemAlertV3, ChoiceMessage>.NewChoice1Of2(msg.Value);
+                    if (newest != null) {
+                        result = FSharpChoice<SystemAlertV3, ChoiceMessage>.NewChoice1Of2(newest.Value);
                     } else {
                         // With no matching alert in the window, the stored dismissed, archived or
                         // read status is cleared. A later checksum error then shows as a fresh
@@ -164,12 +164,12 @@ public static partial class SMARTInvalidChecksum {
             AddonActionStrings action = AddonActionStrings.SetAppstateValue;
             FSharpOption<string> details = FSharpOption<string>.Some(value);
             OptionModule.Iterate(FuncConvert.FromFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>(tupledArg => {
-                ITelemetryAdapterV1 item = tupledArg.Item1;
-                ILoggerAdapterV1 item2 = tupledArg.Item2;
-                string id2 = notification.Id;
-                int version2 = notification.Version;
-                item2.Info(id2, version2, string.Format("{0}: {1}", action.ToString(), value));
-                item.TrackAddonAction(id2, version2, action.ToString(), details, null);
+                ITelemetryAdapterV1 telemetry = tupledArg.Item1;
+                ILoggerAdapterV1 logger = tupledArg.Item2;
+                string id = notification.Id;
+                int version = notification.Version;
+                logger.Info(id, version, string.Format("{0}: {1}", action.ToString(), value));
+                telemetry.TrackAddonAction(id, version, action.ToString(), details, null);
                 return null;
             }), OptionModule.Map(FuncConvert.FromFunc<LoadParametersV5, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(p => new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter)), ParameterStateV5.PostAndReply(FuncConvert.FromFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV5>>, LoadParameterMsgsV5>(rc => LoadParameterMsgsV5.NewGetAdapters(rc)), null)));
         }

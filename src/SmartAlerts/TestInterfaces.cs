@@ -58,41 +58,41 @@ public static class TestInterfaces
 	/// </summary>
 	internal static int CompareFields(TriggerInfo self, TriggerInfo obj)
 	{
-		int num = string.CompareOrdinal(self._title, obj._title);
-		if (num < 0)
+		int titleOrder = string.CompareOrdinal(self._title, obj._title);
+		if (titleOrder < 0)
 		{
-			return num;
+			return titleOrder;
 		}
-		if (num > 0)
+		if (titleOrder > 0)
 		{
-			return num;
+			return titleOrder;
 		}
-		int num2 = string.CompareOrdinal(self._body, obj._body);
-		if (num2 < 0)
+		int bodyOrder = string.CompareOrdinal(self._body, obj._body);
+		if (bodyOrder < 0)
 		{
-			return num2;
+			return bodyOrder;
 		}
-		if (num2 > 0)
+		if (bodyOrder > 0)
 		{
-			return num2;
+			return bodyOrder;
 		}
-		int num3 = string.CompareOrdinal(self._deviceName, obj._deviceName);
-		if (num3 < 0)
+		int deviceNameOrder = string.CompareOrdinal(self._deviceName, obj._deviceName);
+		if (deviceNameOrder < 0)
 		{
-			return num3;
+			return deviceNameOrder;
 		}
-		if (num3 > 0)
+		if (deviceNameOrder > 0)
 		{
-			return num3;
+			return deviceNameOrder;
 		}
-		int num4 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<DateTime>(LanguagePrimitives.GenericComparer, self._date, obj._date);
-		if (num4 < 0)
+		int dateOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<DateTime>(LanguagePrimitives.GenericComparer, self._date, obj._date);
+		if (dateOrder < 0)
 		{
-			return num4;
+			return dateOrder;
 		}
-		if (num4 > 0)
+		if (dateOrder > 0)
 		{
-			return num4;
+			return dateOrder;
 		}
 		// For the device id, a None value sorts before any Some value.
 		return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpOption<string>>(LanguagePrimitives.GenericComparer, self._deviceGuid, obj._deviceGuid);
@@ -104,41 +104,41 @@ public static class TestInterfaces
 	/// </summary>
 	internal static int CompareFieldsWith(IComparer comp, TriggerInfo self, TriggerInfo obj)
 	{
-		int num = string.CompareOrdinal(self._title, obj._title);
-		if (num < 0)
+		int titleOrder = string.CompareOrdinal(self._title, obj._title);
+		if (titleOrder < 0)
 		{
-			return num;
+			return titleOrder;
 		}
-		if (num > 0)
+		if (titleOrder > 0)
 		{
-			return num;
+			return titleOrder;
 		}
-		int num2 = string.CompareOrdinal(self._body, obj._body);
-		if (num2 < 0)
+		int bodyOrder = string.CompareOrdinal(self._body, obj._body);
+		if (bodyOrder < 0)
 		{
-			return num2;
+			return bodyOrder;
 		}
-		if (num2 > 0)
+		if (bodyOrder > 0)
 		{
-			return num2;
+			return bodyOrder;
 		}
-		int num3 = string.CompareOrdinal(self._deviceName, obj._deviceName);
-		if (num3 < 0)
+		int deviceNameOrder = string.CompareOrdinal(self._deviceName, obj._deviceName);
+		if (deviceNameOrder < 0)
 		{
-			return num3;
+			return deviceNameOrder;
 		}
-		if (num3 > 0)
+		if (deviceNameOrder > 0)
 		{
-			return num3;
+			return deviceNameOrder;
 		}
-		int num4 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<DateTime>(comp, self._date, obj._date);
-		if (num4 < 0)
+		int dateOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<DateTime>(comp, self._date, obj._date);
+		if (dateOrder < 0)
 		{
-			return num4;
+			return dateOrder;
 		}
-		if (num4 > 0)
+		if (dateOrder > 0)
 		{
-			return num4;
+			return dateOrder;
 		}
 		return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpOption<string>>(comp, self._deviceGuid, obj._deviceGuid);
 	}
@@ -451,6 +451,6 @@ public static class TestInterfaces
 
 	public interface IHelper
 	{
-		IEnumerable<DeviceV5> GetSMARTDrives(DeviceV5 p0);
+		IEnumerable<DeviceV5> GetSMARTDrives(DeviceV5 root);
 	}
 }
